@@ -17,7 +17,9 @@ namespace HardwareMonitor
         [STAThread]
         private static void Main()
         {
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // An exception from building the form ends in a message box instead of an unhandled
