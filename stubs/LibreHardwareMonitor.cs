@@ -154,12 +154,15 @@ namespace LibreHardwareMonitor.Hardware
             });
 
             int cores = CpuInfoValues(ReadText(cpuinfo), "cpu MHz").Count();
+            string[] clocks = null;
             for (int i = 0; i < cores; i++)
             {
                 int index = i;
                 cpu.Add("CPU Core #" + (i + 1), SensorType.Clock, () =>
                 {
-                    string mhz = CpuInfoValues(ReadText(cpuinfo), "cpu MHz").ElementAtOrDefault(index);
+                    // The first core reads the file once for all cores, since Update goes in order.
+                    if (index == 0) clocks = CpuInfoValues(ReadText(cpuinfo), "cpu MHz").ToArray();
+                    string mhz = clocks.ElementAtOrDefault(index);
                     return mhz == null ? (float?)null : float.Parse(mhz, CultureInfo.InvariantCulture);
                 });
             }
