@@ -189,22 +189,24 @@ namespace LibreHardwareMonitor.Hardware
             string meminfo = Path.Combine(root, "proc/meminfo");
             var mem = new LinuxHardware("Memory", HardwareType.Memory);
             // Each value is read from proc/meminfo in kB and turned into GB.
-            Func<string, float?> field = key =>
+            Func<string, string, float?> field = (text, key) =>
             {
-                string text = ReadText(meminfo);
-                if (text == null) return null;
-                string line = text.Split('\n').FirstOrDefault(l => l.StartsWith(key + ":", StringComparison.Ordinal));
+                string line = text?.Split('\n').FirstOrDefault(l => l.StartsWith(key + ":", StringComparison.Ordinal));
                 if (line == null) return null;
                 string kb = line.Substring(key.Length + 1).Trim().Split(' ')[0];
                 return float.Parse(kb, CultureInfo.InvariantCulture) / 1024f / 1024f;
             };
-            mem.Add("Memory Used", SensorType.Data, () => field("MemTotal") - field("MemAvailable"));
-            mem.Add("Memory Available", SensorType.Data, () => field("MemAvailable"));
-            mem.Add("Memory", SensorType.Load, () =>
+            float? total = null, available = null;
+            mem.Add("Memory Used", SensorType.Data, () =>
             {
-                float? total = field("MemTotal");
-                return total > 0 ? (total - field("MemAvailable")) / total * 100f : null;
+                // The first sensor reads the file once for all three, since Update goes in order.
+                string text = ReadText(meminfo);
+                total = field(text, "MemTotal");
+                available = field(text, "MemAvailable");
+                return total - available;
             });
+            mem.Add("Memory Available", SensorType.Data, () => available);
+            mem.Add("Memory", SensorType.Load, () => total > 0 ? (total - available) / total * 100f : null);
             foreach (var chip in chips.Where(c => MemoryChips.Contains(c.Key)))
                 AddTemperatures(mem, chip.Value);
             return mem;
