@@ -414,8 +414,7 @@ namespace HardwareMonitor
                 if (pct > 100) pct = 100;
                 // The width is truncated. For example, a 408-pixel track at 37.5 % gives 153
                 // pixels.
-                int fillW = (int)(c.BarTrack.Width * (pct / 100f));
-                c.BarFill.Width = fillW;
+                c.BarFill.Width = (int)(c.BarTrack.Width * (pct / 100f));
             }
         }
 
@@ -530,10 +529,7 @@ namespace HardwareMonitor
         {
             foreach (var s in hw.Sensors)
                 if (s.SensorType == type && s.Name == name)
-                {
-                    var v = s.Value;
-                    if (v.HasValue) return s.Value;
-                }
+                    if (s.Value.HasValue) return s.Value;
             return null;
         }
 
