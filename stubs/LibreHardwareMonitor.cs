@@ -131,7 +131,8 @@ namespace LibreHardwareMonitor.Hardware
         {
             string cpuinfo = Path.Combine(root, "proc/cpuinfo");
             string stat = Path.Combine(root, "proc/stat");
-            string name = CpuInfoValues(ReadText(cpuinfo), "model name").FirstOrDefault();
+            string info = ReadText(cpuinfo);
+            string name = CpuInfoValues(info, "model name").FirstOrDefault();
             var cpu = new LinuxHardware(name ?? "CPU", HardwareType.Cpu);
 
             // The load is measured between updates, so the previous totals are kept here.
@@ -153,7 +154,7 @@ namespace LibreHardwareMonitor.Hardware
                 return load;
             });
 
-            int cores = CpuInfoValues(ReadText(cpuinfo), "cpu MHz").Count();
+            int cores = CpuInfoValues(info, "cpu MHz").Count();
             string[] clocks = null;
             for (int i = 0; i < cores; i++)
             {
